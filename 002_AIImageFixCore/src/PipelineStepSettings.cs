@@ -19,4 +19,15 @@ namespace AIImageFix.Core
         Adaptive,
         UnsharpMask
     }
+
+    /// <summary>
+    /// Samplings offered by the resize tool.
+    /// </summary>
+    public enum ResizeMethod
+    {
+        Nearest,
+        Linear,
+        BicubicSharp,
+        BicubicSmooth
+    }
 }

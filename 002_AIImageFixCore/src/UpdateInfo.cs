@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace AIImageFix.Core
 {
     /// <summary>
@@ -15,5 +17,13 @@ namespace AIImageFix.Core
         /// Expected hash of the download. Empty when none is given.
         /// </summary>
         public string Sha256 { get; set; } = "";
+    }
+
+    /// <summary>
+    /// Source-generated serialisation for UpdateInfo, used to read the update manifest.
+    /// </summary>
+    [JsonSerializable(typeof(UpdateInfo))]
+    internal partial class UpdateInfoContext : JsonSerializerContext
+    {
     }
 }

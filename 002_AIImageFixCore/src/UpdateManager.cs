@@ -100,13 +100,13 @@ namespace AIImageFix.Core
             }
         }
 
-        public async Task<UpdateInfo?> CheckForUpdatesAsync(bool force = false)
+        public async Task<UpdateInfo?> CheckForUpdatesAsync(bool manual = false)
         {
             UpdateInfo? remoteInfo = null;
             try
             {
-                // A forced check ignores both the daily interval and any backoff.
-                if (!force && !IsUpdateCheckDue()) return null;
+                // A manual check ignores both the daily interval and any backoff.
+                if (!manual && !IsUpdateCheckDue()) return null;
 
                 DiagnosticsManager.Log("Checking for updates...", "INFO");
                 string json = await _httpClient.GetStringAsync(ManifestUrl);
