@@ -944,7 +944,7 @@ public class MainViewModel : ViewModelBase
         string engineDir = Path.Combine(appData, "engines");
 
         _modelManager = new ModelManager(modelDir, engineDir);
-        GpuDisplayName = HardwareHelper.GetGpuInfo().DisplayName;
+        GpuDisplayName = HardwareHelper.GetGpuInfo().Name;
         
         // Start downloading models in the background
         Task.Run(async () => 
@@ -2133,8 +2133,8 @@ public class MainViewModel : ViewModelBase
                                         using var path = new SKPath();
                                         if (Selection.HasValue)
                                         {
-                                            var r = Selection.Value;
-                                            path.AddRect(new SKRect((float)r.X, (float)r.Y, (float)(r.X + r.Width), (float)(r.Y + r.Height)));
+                                            var rect = Selection.Value;
+                                            path.AddRect(new SKRect((float)rect.X, (float)rect.Y, (float)(rect.X + rect.Width), (float)(rect.Y + rect.Height)));
                                         }
                                         else if (SelectionPath != null)
                                         {
@@ -2288,7 +2288,7 @@ public class MainViewModel : ViewModelBase
     }
     private void ShowAbout()
     {
-        var about = new AboutWindow(isSplash: false) { Owner = Application.Current.MainWindow };
+        var about = new AboutWindow(autoCheck: false) { Owner = Application.Current.MainWindow };
         about.ShowDialog();
     }
     private void ResetAdjustmentParameters()
