@@ -109,7 +109,7 @@ namespace AIImageFix.Core
                 if (!manual && !IsUpdateCheckDue()) return null;
 
                 DiagnosticsManager.Log("Checking for updates...", "INFO");
-                string json = await _httpClient.GetStringAsync(ManifestUrl);
+                string json = await _httpClient.GetStringAsync(Environment.GetEnvironmentVariable("AIIMAGEFIX_UPDATE_MANIFEST_URL") ?? ManifestUrl);
                 remoteInfo = JsonSerializer.Deserialize(json, UpdateInfoContext.Default.UpdateInfo);
 
                 // Last-check time, backoff and cache are updated only for a manifest that parsed

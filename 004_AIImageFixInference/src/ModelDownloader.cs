@@ -76,7 +76,7 @@ public class ModelDownloader
         string zipPath = Path.Combine(Path.GetTempPath(), ModelsZipFileName);
         try
         {
-            var config = new AmazonS3Config { ServiceURL = R2Endpoint };
+            var config = new AmazonS3Config { ServiceURL = Environment.GetEnvironmentVariable("AIIMAGEFIX_MODEL_STORAGE_URL") ?? R2Endpoint };
             client = new AmazonS3Client(R2AccessKey, R2SecretKey, config);
             transferUtility = new TransferUtility(client);
 
