@@ -241,7 +241,7 @@ public class ModelManager
             }
             try
             {
-                var options = new SessionOptions();
+                using var options = new SessionOptions();
                 options.AppendExecutionProvider_DirectML(0);
                 var session = new InferenceSession(path, options);
                 _sessions[fileName] = session;
