@@ -499,7 +499,7 @@ namespace AIImageFix.Core
             using (SKCanvas canvas = new SKCanvas(blurred))
             using (var paint = new SKPaint())
             {
-                paint.ImageFilter = SKImageFilter.CreateBlur(sigma, sigma);
+                paint.ImageFilter = SKImageFilter.CreateBlur(sigma, sigma, SKShaderTileMode.Clamp);
                 canvas.DrawBitmap(original, 0, 0, paint);
                 return blurred;
             }

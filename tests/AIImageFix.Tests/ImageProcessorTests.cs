@@ -218,6 +218,7 @@ public class ImageProcessorTests
         using var res = ImageProcessor.Blur(src, 2);
         Assert.InRange((int)res.GetPixel(19, 10).Red, 20, 235);
         Assert.Equal(SKColors.Black, res.GetPixel(10, 10));
+        Assert.All(new[] { res.GetPixel(0, 0), res.GetPixel(39, 0), res.GetPixel(0, 19), res.GetPixel(39, 19) }, c => Assert.Equal(255, c.Alpha));
     }
 
     [Fact]

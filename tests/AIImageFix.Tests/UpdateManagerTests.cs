@@ -78,6 +78,8 @@ public class UpdateManagerTests : IClassFixture<UpdateServer>, IDisposable
 
     private static void CleanUp()
     {
+        // On a machine where nothing has written there yet, the folder itself is missing.
+        if (!Directory.Exists(UpdateDir)) return;
         foreach (var name in new[] { "lastcheck.txt", "backoff.txt", "manifest.json", "AIImageFix_9.0.0.0.msix", "AIImageFix_9.0.0.0.msix.part" })
             File.Delete(Path.Combine(UpdateDir, name));
     }
