@@ -20,8 +20,8 @@ public class ModelDownloader
 
     private const string R2Endpoint = "https://storage.example";
     private const string R2Bucket = "aiimagefix";
-    private const string R2AccessKey = "YOUR_R2_ACCESS_KEY";
-    private const string R2SecretKey = "YOUR_R2_SECRET_KEY";
+    private static string? R2AccessKey => Environment.GetEnvironmentVariable("AIIMAGEFIX_MODEL_STORAGE_ACCESS_KEY");
+    private static string? R2SecretKey => Environment.GetEnvironmentVariable("AIIMAGEFIX_MODEL_STORAGE_SECRET_KEY");
     private const string ModelsZipFileName = "ModelsAndEngines.zip";
 
     public ModelDownloader(string modelDir, string engineDir)
@@ -152,6 +152,7 @@ public class ModelDownloader
             if ((DateTime.Now - lastProgressTime).TotalSeconds > 60)
             {
                 cts.Cancel();
+                try { await downloadTask; } catch { }
                 throw new TimeoutException("Download stalled for more than 60 seconds.");
             }
             await Task.Delay(1000);

@@ -12,12 +12,14 @@ namespace AIImageFix.Tests;
 
 /// <summary>
 /// moto's S3 server on this machine, holding bucket aiimagefix with a ModelsAndEngines.zip made
-/// here; ModelDownloader is pointed at it through AIIMAGEFIX_MODEL_STORAGE_URL.
+/// here; ModelDownloader is pointed at it through AIIMAGEFIX_MODEL_STORAGE_URL. It records the
+/// requests it takes in Recording.
 /// </summary>
 public sealed class MotoServer : IDisposable
 {
     private readonly Process _process;
     public string Url { get; }
+    public string Recording { get; } = Path.Combine(TestEnvironment.Home, "moto_recording");
 
     public MotoServer()
     {
@@ -30,7 +32,8 @@ public sealed class MotoServer : IDisposable
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
-            RedirectStandardError = true
+            RedirectStandardError = true,
+            Environment = { ["MOTO_ENABLE_RECORDING"] = "true", ["MOTO_RECORDER_FILEPATH"] = Recording }
         })!;
         _process.OutputDataReceived += (s, e) => { };
         _process.ErrorDataReceived += (s, e) => { };
@@ -99,7 +102,11 @@ public class ModelDownloaderTests : IClassFixture<MotoServer>
         try
         {
             Environment.SetEnvironmentVariable("AIIMAGEFIX_MODEL_STORAGE_URL", _server.Url);
+            Environment.SetEnvironmentVariable("AIIMAGEFIX_MODEL_STORAGE_ACCESS_KEY", "modelreader");
+            Environment.SetEnvironmentVariable("AIIMAGEFIX_MODEL_STORAGE_SECRET_KEY", "modelsecret");
             await downloader.DownloadModelsAsync((ratio, remaining) => progress.Add(ratio));
+            // Signed with the machine's storage credentials, not with keys built into the program.
+            Assert.Contains("Credential=modelreader/", File.ReadAllText(_server.Recording));
             Assert.True(File.Exists(Path.Combine(modelDir, "birefnet.onnx")));
             Assert.Equal(2048, new FileInfo(Path.Combine(modelDir, "depth_anything_v2.onnx")).Length);
             Assert.True(File.Exists(Path.Combine(engineDir, "realesrgan", "realesrgan-ncnn-vulkan.exe")));
@@ -119,6 +126,8 @@ public class ModelDownloaderTests : IClassFixture<MotoServer>
         finally
         {
             Environment.SetEnvironmentVariable("AIIMAGEFIX_MODEL_STORAGE_URL", null);
+            Environment.SetEnvironmentVariable("AIIMAGEFIX_MODEL_STORAGE_ACCESS_KEY", null);
+            Environment.SetEnvironmentVariable("AIIMAGEFIX_MODEL_STORAGE_SECRET_KEY", null);
             Directory.Delete(appData, true);
         }
     }
