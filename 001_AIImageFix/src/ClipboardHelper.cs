@@ -40,13 +40,15 @@ public static class ClipboardHelper
             if (Array.IndexOf(formats, "System.Drawing.Bitmap") >= 0)
             {
                 var bmpObj = data.GetData("System.Drawing.Bitmap");
-                if (bmpObj != null) return BitmapToSKBitmap(bmpObj);
+                if (bmpObj != null && BitmapToSKBitmap(bmpObj) is SKBitmap bmp) return bmp;
             }
 
             if (Array.IndexOf(formats, DataFormats.Bitmap) >= 0)
             {
+                // WPF hands this format over as a BitmapSource, which has no System.Drawing Save;
+                // that null falls through to Clipboard.GetImage below.
                 var bmpObj = data.GetData(DataFormats.Bitmap);
-                if (bmpObj != null) return BitmapToSKBitmap(bmpObj);
+                if (bmpObj != null && BitmapToSKBitmap(bmpObj) is SKBitmap bmp) return bmp;
             }
 
             // Fallback to default clipboard image source, retrying because the clipboard can be locked by other apps
@@ -115,8 +117,9 @@ public static class ClipboardHelper
         {
             using var ms = new MemoryStream();
             
-            var drawingAsm = Assembly.Load("System.Drawing.Common, Version=9.0.0.0, Culture=neutral, PublicKeyToken=cc7b13ffcd2ddd51") 
-                             ?? Assembly.Load("System.Drawing.Common");
+            Assembly drawingAsm;
+            try { drawingAsm = Assembly.Load("System.Drawing.Common, Version=9.0.0.0, Culture=neutral, PublicKeyToken=cc7b13ffcd2ddd51"); }
+            catch (IOException) { drawingAsm = Assembly.Load("System.Drawing.Common"); }
             var imageFormatType = drawingAsm?.GetType("System.Drawing.Imaging.ImageFormat");
             if (imageFormatType == null) return null;
 

@@ -133,8 +133,9 @@ public class ImageCanvas : SKElement
         // Every resize refits the image and drops the user's zoom, pan and rectangle selection.
         this.SizeChanged += (s, e) => FitToCanvas();
 
-        // Animation loop for ant tracing
-        CompositionTarget.Rendering += (s, e) =>
+        // Animation loop for ant tracing, hooked to the per-frame event only while the canvas is
+        // loaded, so a canvas taken out of the window is not kept alive by it.
+        EventHandler animate = (s, e) =>
         {
             if ((ActiveTool == "Move" || ActiveTool == "Insert" || ActiveTool == "Add") && MovingBitmap != null)
             {
@@ -144,6 +145,14 @@ public class ImageCanvas : SKElement
                 if (_dashOffset > 1000) _dashOffset = 0;
                 InvalidateVisual();
             }
+        };
+        Loaded += (s, e) => CompositionTarget.Rendering += animate;
+        Unloaded += (s, e) =>
+        {
+            CompositionTarget.Rendering -= animate;
+            // The next paint after loading starts the caret blink again.
+            _caretTimer?.Stop();
+            _caretTimer = null;
         };
     }
 
@@ -186,6 +195,8 @@ public class ImageCanvas : SKElement
     {
         var canvas = (ImageCanvas)d;
         canvas.UpdateCursor();
+        // Tool overlays (distort quad, caret) are drawn by tool, so the change repaints.
+        canvas.InvalidateVisual();
     }
 
     public Point MovingOffset
@@ -374,6 +385,9 @@ public class ImageCanvas : SKElement
         if (displayBitmap != null)
         {
             canvas.Save();
+            // The surface may be in device pixels (display scaling above 100 percent), while the
+            // offset, zoom and mouse positions are in device-independent pixels.
+            canvas.Scale(e.Info.Width / (float)ActualWidth, e.Info.Height / (float)ActualHeight);
             canvas.Translate(_offset.X, _offset.Y);
             // From here on all drawing uses image pixels. Stroke widths and radii are divided by
             // ZoomRatio so they stay a constant size on screen.
@@ -417,9 +431,8 @@ public class ImageCanvas : SKElement
             // Draw Annotate caret
             if (ActiveTool == "Annotate" && AnnotatePosition.HasValue)
             {
-                // The blink timer lives only while a caret can be seen. The else branch stops it
-                // when the tool changes or the position is cleared, but only during a paint that
-                // has a bitmap.
+                // The blink timer lives only while a caret can be seen. The else branches stop it
+                // when the tool changes, the position is cleared or there is no bitmap.
                 if (_caretTimer == null)
                 {
                     _caretTimer = new DispatcherTimer();
@@ -551,6 +564,11 @@ public class ImageCanvas : SKElement
             }
 
             canvas.Restore();
+        }
+        else
+        {
+            _caretTimer?.Stop();
+            _caretTimer = null;
         }
     }
 

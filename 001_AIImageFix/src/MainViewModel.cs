@@ -218,11 +218,15 @@ public class MainViewModel : ViewModelBase
         get => _previewImage;
         set 
         { 
+            var oldPreview = _previewImage;
             _previewImage = value; 
             OnPropertyChanged(nameof(PreviewImage));
             // Each preview change recomputes the histogram, because the histogram prefers the
             // preview when one exists.
             UpdateHistogram();
+            // A preview bitmap is rendered for this property alone, so the one replaced is freed
+            // once the bindings hold the new one.
+            if (oldPreview != value) oldPreview?.Dispose();
         }
     }
 
@@ -1686,9 +1690,9 @@ public class MainViewModel : ViewModelBase
                 if (subjectMask != null)
                 {
                     DiagnosticsManager.Log("Object found. Creating moving bitmap.");
-                    // The old source mask is freed before being replaced, so repeated finds do not
-                    // leak bitmaps.
-                    _movingSourceMask?.Dispose();
+                    // The old floating object and source mask are freed and the scale reset before
+                    // being replaced, so repeated finds do not leak bitmaps or keep a stale scale.
+                    ClearMovingState();
                     _movingSourceMask = new SKBitmap(input.Width, input.Height, SKColorType.Alpha8, SKAlphaType.Premul);
                     using (var canvas = new SKCanvas(_movingSourceMask))
                     {
@@ -2558,6 +2562,8 @@ public class MainViewModel : ViewModelBase
         if (bmp != null)
         {
             Selection = null;
+            SelectionPath = null;
+            ClearMovingState();
             CurrentFilePath = null;
             // Pasted images have no source format, so Save As defaults to PNG, which keeps
             // transparency.
