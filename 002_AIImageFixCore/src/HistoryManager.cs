@@ -154,9 +154,9 @@ public class HistoryManager : INotifyPropertyChanged
             item.Dispose();
         }
         _items.Clear();
-        // The field is set directly, so no change notification is raised until Push sets the index
-        // again.
-        _currentIndex = -1;
+        // Set through the property, so bindings drop the disposed bitmap even when no initial
+        // image follows.
+        CurrentIndex = -1;
         if (initial != null)
         {
             Push(initial, action, exifProfile);

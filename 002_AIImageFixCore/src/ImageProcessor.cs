@@ -499,6 +499,7 @@ namespace AIImageFix.Core
             using (SKCanvas canvas = new SKCanvas(blurred))
             using (var paint = new SKPaint())
             {
+                canvas.Clear(SKColors.Transparent);
                 paint.ImageFilter = SKImageFilter.CreateBlur(sigma, sigma, SKShaderTileMode.Clamp);
                 canvas.DrawBitmap(original, 0, 0, paint);
                 return blurred;
@@ -513,6 +514,7 @@ namespace AIImageFix.Core
             using (SKCanvas canvas = new SKCanvas(adjusted))
             using (var paint = new SKPaint())
             {
+                canvas.Clear(SKColors.Transparent);
                 // The colour-matrix offset is in normalised 0..1 units, so brightness 0.1 adds
                 // about 26 to each 8-bit channel. Alpha is not changed.
                 float[] matrix = {
@@ -533,6 +535,7 @@ namespace AIImageFix.Core
             using (SKCanvas canvas = new SKCanvas(adjusted))
             using (var paint = new SKPaint())
             {
+                canvas.Clear(SKColors.Transparent);
                 float[] matrix = {
                     rScale, 0, 0, 0, 0,
                     0, gScale, 0, 0, 0,
@@ -639,6 +642,13 @@ namespace AIImageFix.Core
                 // check below is needed.
                 source = new SKBitmap(512, 512);
                 bitmap.ScalePixels(source, SKSamplingOptions.Default);
+                disposeSource = true;
+            }
+            else if (bitmap.BytesPerPixel != 4)
+            {
+                // Formats of another pixel size, such as a decoded grayscale image, are read
+                // through an RGBA copy.
+                source = bitmap.Copy(SKColorType.Rgba8888);
                 disposeSource = true;
             }
 

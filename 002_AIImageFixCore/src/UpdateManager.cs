@@ -81,7 +81,12 @@ namespace AIImageFix.Core
 
             public void Dispose()
             {
-                if (Ptr != IntPtr.Zero) Marshal.FreeHGlobal(Ptr);
+                if (Ptr != IntPtr.Zero)
+                {
+                    // Frees the path string that StructureToPtr copied, then the block.
+                    Marshal.DestroyStructure<WinTrustFileInfo>(Ptr);
+                    Marshal.FreeHGlobal(Ptr);
+                }
             }
         }
 
@@ -193,7 +198,8 @@ namespace AIImageFix.Core
                 using (var fileStream = new FileStream(partPath, isPartial && existingLength > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     byte[] buffer = new byte[81920];
-                    long totalRead = existingLength;
+                    // A full 200 answer rewrites the file from its start.
+                    long totalRead = isPartial ? existingLength : 0;
                     int read;
 
                     while ((read = await contentStream.ReadAsync(buffer, 0, buffer.Length)) > 0)

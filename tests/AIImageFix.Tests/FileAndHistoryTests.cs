@@ -88,5 +88,12 @@ public class FileAndHistoryTests
         Assert.Single(history.Items);
         Assert.Equal(0, history.CurrentIndex);
         Assert.Null(history.CurrentExif);
+
+        // Emptied with no new image: bindings are told, so none keeps the freed bitmap.
+        var changed = new List<string?>();
+        history.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+        history.Reset();
+        Assert.Null(history.Current);
+        Assert.Contains(nameof(HistoryManager.Current), changed);
     }
 }

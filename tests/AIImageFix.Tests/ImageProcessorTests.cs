@@ -265,6 +265,12 @@ public class ImageProcessorTests
         Assert.Equal(4, hist[255]);
         Assert.Equal(8, hist.Sum());
 
+        // A grayscale image, one byte a pixel, as SKBitmap.Decode gives for a grey PNG.
+        using var gray = new SKBitmap(new SKImageInfo(4, 2, SKColorType.Gray8, SKAlphaType.Opaque));
+        gray.Erase(SKColors.White);
+        var grayHist = ImageProcessor.GetHistogram(gray);
+        Assert.Equal(8, grayHist[255]);
+
         // Larger images are scaled to 512x512 first.
         using var big = Solid(600, 500, new SKColor(0, 255, 0));
         var bigHist = ImageProcessor.GetHistogram(big);
