@@ -6,9 +6,9 @@ namespace AIImageFix.Inference;
 
 public static class HardwareHelper
 {
-    private static (string Name, bool IsDedicated)? _cachedGpuInfo;
+    private static (string Name, bool IsNvidia)? _cachedGpuInfo;
 
-    public static (string Name, bool IsDedicated) GetGpuInfo()
+    public static (string Name, bool IsNvidia) GetGpuInfo()
     {
         if (_cachedGpuInfo.HasValue)
         {
@@ -26,7 +26,7 @@ public static class HardwareHelper
             using var collection = searcher.Get();
 
             string bestName = "Unknown GPU";
-            bool isDedicated = false;
+            bool bestIsNvidia = false;
             long maxRam = -1;
 
             foreach (ManagementObject obj in collection)
@@ -44,26 +44,24 @@ public static class HardwareHelper
 
                     bool isNvidia = nameLower.Contains("nvidia") || nameLower.Contains("geforce") || nameLower.Contains("quadro") || nameLower.Contains("tesla") || nameLower.Contains("rtx");
                     bool isAmd = nameLower.Contains("radeon") || nameLower.Contains("amd");
-                    
-                    bool isDedicatedCurrent = isNvidia;
 
                     if ((isNvidia || isAmd) && adapterRam > maxRam)
                     {
                         maxRam = adapterRam;
                         bestName = name;
-                        isDedicated = isDedicatedCurrent;
+                        bestIsNvidia = isNvidia;
                     }
                     else if (maxRam == -1 && adapterRam > maxRam)
                     {
                         // Fallback to whatever is available if no NVIDIA/AMD found yet
                         maxRam = adapterRam;
                         bestName = name;
-                        isDedicated = isDedicatedCurrent;
+                        bestIsNvidia = isNvidia;
                     }
                 }
             }
 
-            _cachedGpuInfo = (bestName, isDedicated);
+            _cachedGpuInfo = (bestName, bestIsNvidia);
             return _cachedGpuInfo.Value;
         }
         catch (Exception ex)
