@@ -809,7 +809,7 @@ public class MainViewModel : ViewModelBase
     public int RotationAngleInt
     {
         // Rounds halves away from zero. For example, 2.5 gives 3 and -2.5 gives -3.
-        get => (int)Math.Round((double)RotationAngle, MidpointRounding.AwayFromZero);
+        get => (int)Math.Round(RotationAngle, MidpointRounding.AwayFromZero);
         set => RotationAngle = value;
     }
 
@@ -1152,7 +1152,7 @@ public class MainViewModel : ViewModelBase
                 newW = (int)ResizeValue;
                 // In absolute mode the value is the new width, and height keeps the aspect ratio.
                 // Example: 1000x600 resized to 800 gives a height of 600 * 0.8 = 480.
-                newH = (int)(CurrentImage.Height * (ResizeValue / (float)CurrentImage.Width));
+                newH = (int)(CurrentImage.Height * (ResizeValue / CurrentImage.Width));
             }
             
             SKSamplingOptions sampling;
@@ -1270,11 +1270,11 @@ public class MainViewModel : ViewModelBase
 
                             ct.ThrowIfCancellationRequested();
 
-                            using var bluredFull = ImageProcessor.Blur(input, BlurAmount);
+                            using var blurredFull = ImageProcessor.Blur(input, BlurAmount);
 
                             ct.ThrowIfCancellationRequested();
 
-                            var composite = ImageProcessor.CompositeWithMask(input, bluredFull, subjectMask);
+                            var composite = ImageProcessor.CompositeWithMask(input, blurredFull, subjectMask);
                             subjectMask.Dispose();
                             return composite;
                         }
@@ -1316,9 +1316,9 @@ public class MainViewModel : ViewModelBase
 
                             ct.ThrowIfCancellationRequested();
 
-                            using var bluredFull = ImageProcessor.Blur(input, BlurAmount);
+                            using var blurredFull = ImageProcessor.Blur(input, BlurAmount);
                             ct.ThrowIfCancellationRequested();
-                            var composite = ImageProcessor.CompositeWithMask(input, bluredFull, mask);
+                            var composite = ImageProcessor.CompositeWithMask(input, blurredFull, mask);
                             mask.Dispose();
                             return composite;
                         }
@@ -1585,13 +1585,10 @@ public class MainViewModel : ViewModelBase
         AnnotateCommand = new RelayCommand(_ => {
             if (CurrentImage == null) return;
             DiagnosticsManager.Log("AnnotateCommand started. Text: " + AnnotateText);
-            var fill = AnnotateFillColor;
-            var stroke = AnnotateStrokeColor;
-            var under = AnnotateUnderColor;
             // This uses the same fixed Northwest gravity and position offset as the live preview,
             // so the applied text matches what was shown.
             var res = ImageProcessor.Annotate(
-                CurrentImage, AnnotateText, Gravity.Northwest, (int)(AnnotatePosition?.X ?? 0), (int)(AnnotatePosition?.Y ?? 0), AnnotateFont ?? "", AnnotatePointSize, AnnotateFontFamily ?? "", AnnotateAlignment, AnnotateKerning, AnnotateInterlineSpacing, AnnotateInterwordSpacing, fill, stroke, AnnotateStrokeWidth, under, AnnotateRotation, AnnotateSkewX, AnnotateSkewY, AnnotateWrapWidth, AnnotateDropShadowEnabled, AnnotateDropShadowSize, AnnotateDropShadowBlur, AnnotateDropShadowTransparency, AnnotateDropShadowColor);
+                CurrentImage, AnnotateText, Gravity.Northwest, (int)(AnnotatePosition?.X ?? 0), (int)(AnnotatePosition?.Y ?? 0), AnnotateFont ?? "", AnnotatePointSize, AnnotateFontFamily ?? "", AnnotateAlignment, AnnotateKerning, AnnotateInterlineSpacing, AnnotateInterwordSpacing, AnnotateFillColor, AnnotateStrokeColor, AnnotateStrokeWidth, AnnotateUnderColor, AnnotateRotation, AnnotateSkewX, AnnotateSkewY, AnnotateWrapWidth, AnnotateDropShadowEnabled, AnnotateDropShadowSize, AnnotateDropShadowBlur, AnnotateDropShadowTransparency, AnnotateDropShadowColor);
             _history.Push(res, "Annotate", _history.CurrentExif);
             PreviewImage = null;
             DiagnosticsManager.Log("AnnotateCommand completed.");
@@ -1675,7 +1672,7 @@ public class MainViewModel : ViewModelBase
                                     canvas.Clear(SKColors.White);
                                 }
                             }
-                            return ((SKBitmap?)croppedMask, r);
+                            return (croppedMask, r);
                         }
                         finally
                         {
